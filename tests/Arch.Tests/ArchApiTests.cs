@@ -39,7 +39,7 @@ public class ArchApiTests
     }
 
     [Fact]
-    public void Request_GoesOverLoopbackThroughItsOwnHttpClient()
+    public async Task Request_GoesOverLoopbackThroughItsOwnHttpClient()
     {
         using var listener = new HttpListener();
         int port = 0;
@@ -66,7 +66,7 @@ public class ArchApiTests
 
         var project = api.Request("POST", "/api/v1/projects", new Dictionary<string, object?> { ["client"] = "Casa" }, auth: false);
 
-        served.Wait(TimeSpan.FromSeconds(10));
+        await served.WaitAsync(TimeSpan.FromSeconds(10));
         Assert.Equal("p1", J.Str(project, "id"));
         Assert.Equal(("agent/1", "pt-BR", "{\"client\":\"Casa\"}"), (agent, language, body));
     }

@@ -234,6 +234,15 @@ public class BridgeTests
     }
 
     [Fact]
+    public async Task ListViews_HandsOnTheHostsListing()
+    {
+        using var rig = new Rig();
+        var listing = Rig.Result(await rig.Call("listViews"));
+        Assert.Equal("House", J.Str(listing, "projectName"));
+        Assert.Empty(J.List(listing, "views"));
+    }
+
+    [Fact]
     public async Task Messages_OfUnknownAndRecordTypesAreRefused_AndUnanswerableOnesDropped()
     {
         using var rig = new Rig();

@@ -82,7 +82,6 @@ sealed class Rig : IDisposable
     {
         public ModelInfo Info = new() { FileName = "House.rvt", Title = "House", Key = "c:\\models\\house.rvt" };
         public PickedFile? Picked;
-        public string? Folder;
         public readonly List<string> Opened = [];
         public readonly List<string> Placed = [];
 
@@ -108,7 +107,7 @@ sealed class Rig : IDisposable
         }
 
         public Task<PickedFile?> PickFile(string purpose) => Task.FromResult(Picked);
-        public Task<string?> PickFolder(string folderName) => Task.FromResult(Folder);
+        public Task<string?> PickFolder(string folderName) => Task.FromResult<string?>(null);
         public void OpenBrowser(string url) => Opened.Add(url);
         public string MediaUrl(string fileName) => "https://media.test/" + fileName;
     }
