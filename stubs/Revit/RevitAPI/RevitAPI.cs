@@ -75,7 +75,7 @@ namespace Autodesk.Revit.DB
         public bool IsModifiable { get; internal set; }
 
         /// <summary>Gives the element an id and keeps it.</summary>
-        public T Add<T>(T element) where T : Element
+        internal T Add<T>(T element) where T : Element
         {
             element.Id = new ElementId(Elements.Count + 1);
             element.UniqueId = Guid.NewGuid().ToString();
@@ -91,7 +91,7 @@ namespace Autodesk.Revit.DB
 
     public class DocumentSet : IEnumerable
     {
-        public List<Document> Items { get; } = new List<Document>();
+        internal List<Document> Items { get; } = new List<Document>();
         public IEnumerator GetEnumerator() => Items.GetEnumerator();
     }
 
