@@ -108,16 +108,18 @@ public static class PanelRules
         return path;
     }
 
-    public static bool UploadType(string? type) =>
-        type is "image/jpeg" or "image/png" or "image/webp" or "video/x-msvideo" or "video/mp4" or "video/quicktime";
-
-    public static string? VideoType(string? path) => (Path.GetExtension(path ?? "") ?? "").ToLowerInvariant() switch
+    private static readonly Dictionary<string, string> VideoTypes = new()
     {
-        ".avi" => "video/x-msvideo",
-        ".mp4" => "video/mp4",
-        ".mov" => "video/quicktime",
-        _ => null,
+        [".avi"] = "video/x-msvideo",
+        [".mp4"] = "video/mp4",
+        [".mov"] = "video/quicktime",
     };
+
+    public static bool UploadType(string? type) =>
+        type is "image/jpeg" or "image/png" or "image/webp" || VideoTypes.ContainsValue(type ?? "");
+
+    public static string? VideoType(string? path) =>
+        VideoTypes.TryGetValue((Path.GetExtension(path ?? "") ?? "").ToLowerInvariant(), out string? type) ? type : null;
 
     /// <summary>The duration the file's own header gives, in milliseconds; 0 when it can't be read.</summary>
     public static double VideoDurationMs(string? path)
@@ -137,7 +139,7 @@ public static class PanelRules
             int version = reader.ReadByte();
             stream.Position += 3 + (version == 1 ? 16 : 8);
             uint scale = BigEndian(reader.ReadBytes(4));
-            ulong duration = version == 1 ? ((ulong)BigEndian(reader.ReadBytes(4)) << 32) | BigEndian(reader.ReadBytes(4)) : BigEndian(reader.ReadBytes(4));
+            ulong duration = version == 1 ? BigEndian64(reader) : BigEndian(reader.ReadBytes(4));
             return scale == 0 ? 0 : duration * 1000.0 / scale;
         }
         catch (Exception)
@@ -164,7 +166,7 @@ public static class PanelRules
             long size = BigEndian(reader.ReadBytes(4));
             string name = Encoding.ASCII.GetString(reader.ReadBytes(4));
             long header = 8;
-            if (size == 1) { size = (long)(((ulong)BigEndian(reader.ReadBytes(4)) << 32) | BigEndian(reader.ReadBytes(4))); header = 16; }
+            if (size == 1) { size = (long)BigEndian64(reader); header = 16; }
             else if (size == 0) size = end - at;
             if (size < header) return null;
             if (name == type) return [at + header, Math.Min(end, at + size)];
@@ -172,6 +174,8 @@ public static class PanelRules
         }
         return null;
     }
+
+    private static ulong BigEndian64(BinaryReader reader) => ((ulong)BigEndian(reader.ReadBytes(4)) << 32) | BigEndian(reader.ReadBytes(4));
 
     private static uint BigEndian(byte[] b) =>
         b.Length < 4 ? throw new EndOfStreamException() : (uint)(b[0] << 24 | b[1] << 16 | b[2] << 8 | b[3]);
