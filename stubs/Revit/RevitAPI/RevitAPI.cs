@@ -9,7 +9,7 @@ using System.Linq;
 
 namespace Autodesk.Revit.Attributes
 {
-    public enum TransactionMode { Manual, ReadOnly }
+    public enum TransactionMode { Manual = 1, ReadOnly = 2 }
 
     [AttributeUsage(AttributeTargets.Class)]
     public sealed class TransactionAttribute(TransactionMode mode) : Attribute
@@ -28,7 +28,7 @@ namespace Autodesk.Revit.ApplicationServices
     using Autodesk.Revit.DB;
     using Autodesk.Revit.DB.Events;
 
-    public enum LanguageType { English_USA, Spanish, Brazilian_Portuguese }
+    public enum LanguageType { English_USA = 0, Spanish = 2, Brazilian_Portuguese = 14 }
 
     public class ControlledApplication(string versionNumber, LanguageType language)
     {
@@ -142,7 +142,7 @@ namespace Autodesk.Revit.DB
         public static ViewDrafting Create(Document document, ElementId viewFamilyTypeId) => document.Add(new ViewDrafting());
     }
 
-    public enum ViewFamily { Drafting, ThreeDimensional }
+    public enum ViewFamily { Drafting = 108, ThreeDimensional = 102 }
 
     public class ViewFamilyType : Element
     {
@@ -160,11 +160,11 @@ namespace Autodesk.Revit.DB
         public IList<FolderItemInfo> GetFolderItems(ElementId elementId) => new List<FolderItemInfo>();
     }
 
-    public enum ExportRange { VisibleRegionOfCurrentView, CurrentView, SetOfViews }
-    public enum ImageFileType { BMP, JPEGLossless, PNG }
-    public enum ImageResolution { DPI_72, DPI_150, DPI_300, DPI_600 }
-    public enum ZoomFitType { FitToPage, Zoom }
-    public enum FitDirectionType { Horizontal, Vertical }
+    public enum ExportRange { VisibleRegionOfCurrentView = 1, CurrentView = 0, SetOfViews = 2 }
+    public enum ImageFileType { BMP = 0, JPEGLossless = 1, PNG = 4 }
+    public enum ImageResolution { DPI_72 = 0, DPI_150 = 1, DPI_300 = 2, DPI_600 = 3 }
+    public enum ZoomFitType { FitToPage = 0, Zoom = 1 }
+    public enum FitDirectionType { Horizontal = 0, Vertical = 1 }
 
     public class ImageExportOptions
     {
@@ -180,7 +180,7 @@ namespace Autodesk.Revit.DB
         public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { views = viewsAndSheets; }
     }
 
-    public enum TransactionStatus { Uninitialized, Started, RolledBack, Committed }
+    public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3 }
 
     public class Transaction(Document document, string name) : IDisposable
     {
@@ -201,7 +201,7 @@ namespace Autodesk.Revit.DB
         public void Dispose() { document.IsModifiable = false; }
     }
 
-    public enum ImageTypeSource { Import, Link }
+    public enum ImageTypeSource { Import = 1, Link = 0 }
 
     public class ImageTypeOptions(string path, bool useRelativePath, ImageTypeSource sourceType)
     {
@@ -235,7 +235,7 @@ namespace Autodesk.Revit.DB
         public int Bottom { get; } = bottom;
     }
 
-    public enum BuiltInCategory { OST_Roofs, OST_Floors, OST_Ceilings }
+    public enum BuiltInCategory { OST_Roofs = -2000035, OST_Floors = -2000032, OST_Ceilings = -2000038 }
 
     public abstract class ElementFilter { }
 
@@ -244,7 +244,7 @@ namespace Autodesk.Revit.DB
         public ICollection<BuiltInCategory> Categories { get; } = categories;
     }
 
-    public enum FindReferenceTarget { Element, Face, Edge, Curve, Mesh, All }
+    public enum FindReferenceTarget { Element = 1, Face = 16, Edge = 4, Curve = 8, Mesh = 2, All = 31 }
 
     public class ReferenceWithContext { }
 

@@ -10,7 +10,7 @@ using Autodesk.Revit.DB;
 
 namespace Autodesk.Revit.UI
 {
-    public enum Result { Succeeded, Failed, Cancelled }
+    public enum Result { Succeeded = 0, Failed = -1, Cancelled = 1 }
 
     public interface IExternalApplication
     {
@@ -89,7 +89,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum ExternalEventRequest { Accepted, Pending, Denied, TimedOut }
+    public enum ExternalEventRequest { Accepted = 0, Pending = 1, Denied = 2, TimedOut = 3 }
 
     public class ExternalEvent
     {
@@ -132,7 +132,7 @@ namespace Autodesk.Revit.UI
         }
     }
 
-    public enum DockPosition { Floating, Left, Right, Top, Bottom, Tabbed }
+    public enum DockPosition { Floating = 59423, Left = 59420, Right = 59421, Top = 59419, Bottom = 59422, Tabbed = 59424 }
 
     public class DockablePaneState
     {
@@ -150,7 +150,7 @@ namespace Autodesk.Revit.UI
         public DockablePaneState InitialState { get; set; }
     }
 
-    public enum ContextualHelpType { None, Url, ChmFile, ContextId }
+    public enum ContextualHelpType { None = 0, Url = 2, ChmFile = 3, ContextId = 1 }
 
     public class ContextualHelp(ContextualHelpType helpType, string helpPath)
     {
