@@ -1,11 +1,15 @@
-// Stand-in for Revit's RevitAPI.dll, not Revit: only the types and members the add-in calls, under
+// Stand-in for Revit's RevitAPI.dll, not Revit: only the types and members the add-in and the start call, under
 // Revit's own names and signatures, so the add-in built against it binds to the real assemblies.
-// Bodies are plain: properties keep what is set, a Document keeps a list of elements, exports
-// write nothing and nothing is rendered or intersected.
+// Bodies are plain: properties keep what is set, a Document keeps a list of elements, opening a
+// file makes a sample model instead of reading it, an image export writes a blank placeholder JPEG,
+// and nothing is rendered or intersected.
 using System;
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Windows.Media;
+using System.Windows.Media.Imaging;
 
 namespace Autodesk.Revit.Attributes
 {
@@ -41,6 +45,17 @@ namespace Autodesk.Revit.ApplicationServices
     public class Application
     {
         public DocumentSet Documents { get; } = new DocumentSet();
+
+        /// <summary>Reads no file: makes a sample model saved at that path, with two 3D views and a drafting view type.</summary>
+        public Document OpenDocumentFile(string fileName)
+        {
+            var document = new Document { PathName = fileName, Title = Path.GetFileNameWithoutExtension(fileName) };
+            document.Add(new View3D { Name = "3D Living", IsPerspective = true });
+            document.Add(new View3D { Name = "3D Facade" });
+            document.Add(new ViewFamilyType { Name = "Drafting View", ViewFamily = ViewFamily.Drafting });
+            Documents.Items.Add(document);
+            return document;
+        }
     }
 }
 
@@ -86,7 +101,20 @@ namespace Autodesk.Revit.DB
         public Element GetElement(ElementId id) => Elements.FirstOrDefault(e => e.Id == id);
         public Element GetElement(string uniqueId) => Elements.FirstOrDefault(e => e.UniqueId == uniqueId);
         public Architecture.Room GetRoomAtPoint(XYZ point) => null;
-        public void ExportImage(ImageExportOptions options) { }
+
+        /// <summary>Renders nothing: writes one flat-coloured JPEG, PixelSize wide, for each view.</summary>
+        public void ExportImage(ImageExportOptions options)
+        {
+            int width = options.PixelSize, height = width * 3 / 4;
+            var blank = BitmapSource.Create(width, height, 96, 96, PixelFormats.Gray8, null, Enumerable.Repeat((byte)220, width * height).ToArray(), width);
+            foreach (var id in options.Views)
+            {
+                var encoder = new JpegBitmapEncoder();
+                encoder.Frames.Add(BitmapFrame.Create(blank));
+                using var file = File.Create(options.FilePath + " - " + GetElement(id).Name + ".jpg");
+                encoder.Save(file);
+            }
+        }
     }
 
     public class DocumentSet : IEnumerable
@@ -168,7 +196,7 @@ namespace Autodesk.Revit.DB
 
     public class ImageExportOptions
     {
-        private IList<ElementId> views = new List<ElementId>();
+        internal IList<ElementId> Views { get; private set; } = new List<ElementId>();
         public ExportRange ExportRange { get; set; }
         public string FilePath { get; set; } = "";
         public ImageFileType HLRandWFViewsFileType { get; set; }
@@ -177,7 +205,7 @@ namespace Autodesk.Revit.DB
         public ZoomFitType ZoomType { get; set; }
         public FitDirectionType FitDirection { get; set; }
         public int PixelSize { get; set; }
-        public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { views = viewsAndSheets; }
+        public void SetViewsAndSheets(IList<ElementId> viewsAndSheets) { Views = viewsAndSheets; }
     }
 
     public enum TransactionStatus { Uninitialized = 0, Started = 1, RolledBack = 2, Committed = 3 }

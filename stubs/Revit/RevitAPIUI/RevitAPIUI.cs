@@ -1,8 +1,10 @@
-// Stand-in for Revit's RevitAPIUI.dll, not Revit: only the types and members the add-in calls, under
+// Stand-in for Revit's RevitAPIUI.dll, not Revit: only the types and members the add-in and the start call, under
 // Revit's own names and signatures. Plain bodies: the ribbon keeps what it is given, an external
-// event runs its handler at once, and a shown dockable pane is its element in a WPF window.
+// event runs its handler at once, an opened document is the sample model made active, and a shown
+// dockable pane is its element in a WPF window.
 using System;
 using System.Collections.Generic;
+using System.Linq;
 using System.Windows;
 using System.Windows.Media;
 using Autodesk.Revit.ApplicationServices;
@@ -53,6 +55,14 @@ namespace Autodesk.Revit.UI
         public Autodesk.Revit.ApplicationServices.Application Application { get; } = application;
         public UIDocument ActiveUIDocument { get; set; }
         public DockablePane GetDockablePane(DockablePaneId id) => Panes[id.Guid];
+
+        /// <summary>Opens the sample model and makes it active, with its first 3D view active.</summary>
+        public UIDocument OpenAndActivateDocument(string fileName)
+        {
+            var document = Application.OpenDocumentFile(fileName);
+            ActiveUIDocument = new UIDocument(document) { ActiveView = new FilteredElementCollector(document).OfClass(typeof(View3D)).Cast<View>().First() };
+            return ActiveUIDocument;
+        }
     }
 
     public class UIControlledApplication
