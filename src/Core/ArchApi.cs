@@ -105,9 +105,8 @@ namespace Arch.Core
             // payload null and the code becomes internal.
             try { payload = J.Get(Json.Parse(Encoding.UTF8.GetString(data ?? new byte[0])), "error"); }
             catch (FormatException) { }
-            if (payload is string text) return new ApiError(text, status);
             var obj = payload as Dictionary<string, object> ?? new Dictionary<string, object>();
-            string code = J.Str(obj, "code") ?? "internal";
+            string code = payload as string ?? J.Str(obj, "code") ?? "internal";
             string reason = J.Str(obj, "reason");
             // Status 426 or the reason overrides whatever code the body gave.
             if (status == 426 || reason == "plugin_outdated") code = "plugin_outdated";

@@ -239,11 +239,12 @@ public sealed class Bridge
 
         // The panel saves on every change; the lock keeps concurrent writes
         // from interleaving.
+        // The path is taken now, so a later account or model switch cannot move this state into
+        // another scope's file.
+        string path = StateFile();
         return Task.Run<object?>(() =>
         {
-            // StateFile() is evaluated inside the lock, so an account switch cannot split the path
-            // from the write.
-            lock (gate) WriteAtomic(StateFile(), text);
+            lock (gate) WriteAtomic(path, text);
             return new Dictionary<string, object?>();
         });
     }

@@ -588,7 +588,7 @@ public sealed partial class RevitHost : IBridgeHost
                 transaction.Start();
                 var view = ViewDrafting.Create(doc, drafting.Id);
                 view.Name = UniqueViewName(doc, label);
-                var imageType = ImageType.Create(doc, new ImageTypeOptions(named, false, ImageTypeSource.Link));
+                var imageType = ImageType.Create(doc, new ImageTypeOptions(named, false, ImageTypeSource.Import));
                 ImageInstance.Create(doc, view, imageType.Id, new ImagePlacementOptions());
                 if (transaction.Commit() != TransactionStatus.Committed)
                     throw new ApiError("place_failed", 0, null);

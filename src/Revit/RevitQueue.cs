@@ -12,7 +12,7 @@ namespace Arch.Revit
   //      answer when a request cannot be delivered.
   //   2. After Execute runs, the queue is raised again if anything is still waiting. Anything
   //      that was enqueued while Execute was running, or that survived a raise Revit did not run,
-  //      is therefore never abandoned.
+  //      is therefore never abandoned; if that raise throws or is refused, it fails instead.
   //   3. A mark is taken at the start of Execute, so an item enqueued during the drain is carried
   //      over to the next raise instead of keeping this one busy.
   public sealed class RevitQueue : IExternalEventHandler
@@ -96,7 +96,18 @@ namespace Arch.Revit
       // Raise again only when work remains; otherwise an empty queue would keep Revit calling
       // Execute for nothing.
       if (work.IsEmpty) return;
-      try { external.Raise(); } catch (Exception e) { log("Arch: raise failed (" + e.GetType().Name + ")"); }
+      Exception refused = null;
+      try
+      {
+        var request = external.Raise();
+        if (request == ExternalEventRequest.Denied || request == ExternalEventRequest.TimedOut)
+          refused = new InvalidOperationException("Revit refused the request (" + request + ")");
+      }
+      catch (Exception e) { log("Arch: raise failed (" + e.GetType().Name + ")"); refused = e; }
+      // Revit will not run the callback again for a raise that threw or was refused, so what is
+      // left fails now instead of waiting forever.
+      while (refused != null && work.TryDequeue(out Work left))
+        if (!left.Dropped) left.Fail(refused);
     }
   }
 }

@@ -25,6 +25,8 @@ public class ArchApiTests
 
         var outdated = Fails(rig, Rig.Reply(426, new Dictionary<string, object?> { ["error"] = new Dictionary<string, object?> { ["code"] = "x", ["message"] = "Update" } }));
         Assert.Equal(("plugin_outdated", 426, "Update"), (outdated.Code, outdated.Status, outdated.ServerMessage));
+        Assert.Equal("plugin_outdated", Fails(rig, Rig.Reply(426, new Dictionary<string, object?> { ["error"] = "upgrade_required" })).Code);
+        Assert.Equal("internal", Fails(rig, Rig.Reply(302, new Dictionary<string, object?> { ["error"] = "moved" })).Code);
         Assert.Equal("plugin_disabled", Fails(rig, Rig.Reply(403, new Dictionary<string, object?> { ["error"] = new Dictionary<string, object?> { ["code"] = "forbidden", ["reason"] = "plugin_disabled" } })).Code);
         Assert.Equal("busy", Fails(rig, Rig.Reply(503, new Dictionary<string, object?> { ["error"] = "busy" })).Code);
         Assert.Equal(30, Fails(rig, Rig.Reply(429, Rig.Error("limit_reached"), new() { ["Retry-After"] = "30" })).RetryAfter);

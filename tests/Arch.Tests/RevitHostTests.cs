@@ -27,6 +27,7 @@ public class RevitHostTests
         Assert.Equal("Arch Kitchen", await host.Place(image, "Kitchen", "Arch Kitchen"));
         Assert.Equal("Arch Kitchen (2)", await host.Place(image, "Kitchen", "Arch Kitchen"));
         Assert.Equal(2, new FilteredElementCollector(doc).OfClass(typeof(ImageInstance)).Count());
+        Assert.All(new FilteredElementCollector(doc).OfClass(typeof(ImageType)).Cast<ImageType>(), t => Assert.Equal(ImageTypeSource.Import, t.Source));
         Directory.Delete(work, true);
     }
 }

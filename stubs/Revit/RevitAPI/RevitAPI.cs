@@ -241,7 +241,8 @@ namespace Autodesk.Revit.DB
     public class ImageType : Element
     {
         public string Path { get; private set; }
-        public static ImageType Create(Document document, ImageTypeOptions options) => document.Add(new ImageType { Path = options.Path });
+        public ImageTypeSource Source { get; private set; }
+        public static ImageType Create(Document document, ImageTypeOptions options) => document.Add(new ImageType { Path = options.Path, Source = options.SourceType });
     }
 
     public class ImagePlacementOptions { }
