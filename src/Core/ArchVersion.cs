@@ -26,22 +26,22 @@ namespace Arch.Core
                 if (x != y) return x < y ? -1 : 1;
             }
             // Build metadata is never captured, so 1.0.0+a equals 1.0.0+b.
-            var en = left.Groups[4].Success ? left.Groups[4].Value : null;
-            var ts = right.Groups[4].Success ? right.Groups[4].Value : null;
-            if (en == null && ts == null) return 0;
+            var leftPre = left.Groups[4].Success ? left.Groups[4].Value : null;
+            var rightPre = right.Groups[4].Success ? right.Groups[4].Value : null;
+            if (leftPre == null && rightPre == null) return 0;
             // A release outranks its prerelease: 1.0.0 > 1.0.0-rc.1.
-            if (en == null) return 1; if (ts == null) return -1;
-            var a2 = en.Split('.'); var b2 = ts.Split('.');
-            for (int i = 0; i < Math.Min(a2.Length, b2.Length); i++)
+            if (leftPre == null) return 1; if (rightPre == null) return -1;
+            var leftIds = leftPre.Split('.'); var rightIds = rightPre.Split('.');
+            for (int i = 0; i < Math.Min(leftIds.Length, rightIds.Length); i++)
             {
                 // Numeric identifiers rank below alphanumeric ones: alpha.1 < alpha.beta.
-                bool xn = a2[i].All(char.IsDigit); bool yn = b2[i].All(char.IsDigit);
-                int order = xn && yn ? long.Parse(a2[i]).CompareTo(long.Parse(b2[i]))
-                          : xn ? -1 : yn ? 1 : string.CompareOrdinal(a2[i], b2[i]);
+                bool xn = leftIds[i].All(char.IsDigit); bool yn = rightIds[i].All(char.IsDigit);
+                int order = xn && yn ? long.Parse(leftIds[i]).CompareTo(long.Parse(rightIds[i]))
+                          : xn ? -1 : yn ? 1 : string.CompareOrdinal(leftIds[i], rightIds[i]);
                 if (order != 0) return order < 0 ? -1 : 1;
             }
             // Equal prefixes go to the longer set: 1.0.0-alpha < 1.0.0-alpha.1.
-            return a2.Length.CompareTo(b2.Length);
+            return leftIds.Length.CompareTo(rightIds.Length);
         }
         /// <summary>
         /// True only when other is strictly higher; an unparsable version gives false.
