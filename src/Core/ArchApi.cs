@@ -152,12 +152,12 @@ namespace Arch.Core
             // store.
             return Request("DELETE", "/api/v1/device/tokens/current", null, null, false, false, new Dictionary<string, string> { ["Authorization"] = "Bearer " + token }, Timeout);
         }
-        public object Office() { return Request("GET", "/api/v1/offices/me", null, null, true, false, (IDictionary<string, string>)null, Timeout); }
+        public object Office() { return Request("GET", "/api/v1/offices/me", null, null, true, false, null, Timeout); }
         public object CreateProject(string name, string room, string key)
         {
             return Request("POST", "/api/v1/projects", new Dictionary<string, object> { ["client"] = name, ["rooms"] = new List<object> { room } }, null, true, false, Key(key), Timeout);
         }
-        public object Project(string id) { return Request("GET", "/api/v1/projects/" + Id(id), null, null, true, false, (IDictionary<string, string>)null, Timeout); }
+        public object Project(string id) { return Request("GET", "/api/v1/projects/" + Id(id), null, null, true, false, null, Timeout); }
         public object CreateRoom(string id, string room, string key)
         {
             return Request("POST", "/api/v1/projects/" + Id(id) + "/rooms", new Dictionary<string, object> { ["name"] = room }, null, true, false, Key(key), Timeout);
@@ -176,7 +176,7 @@ namespace Arch.Core
         {
             // Only server paths under /files/ may be fetched through the authenticated gateway.
             if (path == null || !path.StartsWith("/files/") || path.StartsWith("//")) throw new ArgumentException("Invalid image path");
-            return (byte[])Request("GET", path, null, null, true, true, (IDictionary<string, string>)null);
+            return (byte[])Request("GET", path, null, null, true, true, null);
         }
         public static string NewKey() { return Guid.NewGuid().ToString(); }
     }
