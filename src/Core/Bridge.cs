@@ -200,7 +200,7 @@ public sealed class Bridge
             {
                 ["app"]          = "revit",
                 ["appVersion"]   = host.AppVersion ?? "",
-                ["pluginVersion"]= "2.1.0",
+                ["pluginVersion"]= ArchVersion.Version,
                 ["lang"]         = host.Language ?? "en",
                 ["platform"]     = "win",
                 ["capabilities"] = new Dictionary<string, object?>(Capabilities),
@@ -673,7 +673,7 @@ public sealed class Bridge
         // The config call always goes out unauthenticated with client=revit, whatever query the
         // panel sent.
         if (bare == "/api/v1/plugin/config")
-            return await Call(() => api.Request("GET", "/api/v1/plugin/config?client=revit", null, null, false, false, headers, 60)).ConfigureAwait(true);
+            return await Call(() => api.Request("GET", "/api/v1/plugin/config?client=revit", null, null, false, false, headers, ArchApi.Timeout)).ConfigureAwait(true);
 
         // Login. The started device code stays on this side; the panel only
         // ever sees a handle for it.
@@ -707,7 +707,7 @@ public sealed class Bridge
                      : null;
 
         object? result = await Call(() =>
-            api.Request(method, path!, json, null, authenticate, false, headers, 60)).ConfigureAwait(true);
+            api.Request(method, path!, json, null, authenticate, false, headers, ArchApi.Timeout)).ConfigureAwait(true);
 
         // Keep the account scope current.
         if (bare == "/api/v1/offices/me") Account(result);
@@ -792,7 +792,7 @@ public sealed class Bridge
         // The host language is used only when the panel sent no string lang.
         if (J.Get(sent, "lang") is not string) sent["lang"] = host.Language ?? "en";
         object? started = await Call(() =>
-            api.Request("POST", "/api/v1/device/start", sent, null, false, false, null, 60)).ConfigureAwait(true);
+            api.Request("POST", "/api/v1/device/start", sent, null, false, false, null, ArchApi.Timeout)).ConfigureAwait(true);
         Dictionary<string, object?>? fields = J.Obj(started);
         string? code = J.Str(fields, "deviceCode");
         if (fields == null || string.IsNullOrEmpty(code)) throw new ApiError("internal");
@@ -821,7 +821,7 @@ public sealed class Bridge
         }
 
         object? granted = await Call(() =>
-            api.Request("POST", "/api/v1/device/token", new Dictionary<string, object?> { ["deviceCode"] = code }, null, false, false, null, 60)).ConfigureAwait(true);
+            api.Request("POST", "/api/v1/device/token", new Dictionary<string, object?> { ["deviceCode"] = code }, null, false, false, null, ArchApi.Timeout)).ConfigureAwait(true);
         string? token = J.Str(granted, "token");
         if (string.IsNullOrEmpty(token)) throw new ApiError("internal");
 
@@ -883,7 +883,7 @@ public sealed class Bridge
             headers["Content-Type"] = contentType;
             headers["x-filename"] = Uri.EscapeDataString(filename);
             // 8 MiB gives 128 s, raised to 180; 32 MiB gives 33,554,432 / 65,536 = 512 s.
-            int timeout = (int)Math.Max(180, size / (64 * 1024)); // at least 180 s, 1 s per 64 KiB
+            int timeout = (int)Math.Max(ArchApi.UploadTimeout, size / (64 * 1024)); // at least 180 s, 1 s per 64 KiB
             return await Call(() => api.Request("POST", path, null, File.ReadAllBytes(local), true, false, headers, timeout)).ConfigureAwait(true);
         }
         return await Chunked(r.Groups[1].Value, r.Groups[2].Value, local, filename, size, headers).ConfigureAwait(true);
@@ -904,7 +904,7 @@ public sealed class Bridge
         Dictionary<string, object?> session = J.Obj(api.Request("POST",
             "/api/v1/projects/" + project + "/rooms/" + room + "/uploads",
             new Dictionary<string, object?> { ["kind"] = "image", ["filename"] = filename, ["sizeBytes"] = (double)size },
-            null, true, false, meta, 60))!;
+            null, true, false, meta, ArchApi.Timeout))!;
         string? uploadId = J.Str(session, "uploadId");
         long chunkBytes = (long)(J.Num(session, "chunkBytes") ?? 0);
         int total = (int)(J.Num(session, "totalChunks") ?? 0);
@@ -945,7 +945,7 @@ public sealed class Bridge
         }
 
         Dictionary<string, object?>? complete = J.Obj(api.Request("POST",
-            "/api/v1/projects/" + project + "/uploads/" + uploadId, new Dictionary<string, object?>(), null, true, false, null, 60));
+            "/api/v1/projects/" + project + "/uploads/" + uploadId, new Dictionary<string, object?>(), null, true, false, null, ArchApi.Timeout));
         // The finalise reply's targetId wins; the session's is the fallback.
         string? imageId = J.Str(complete, "targetId") ?? J.Str(session, "targetId");
         if (imageId == null) throw new ApiError("internal");

@@ -60,8 +60,8 @@ namespace Arch.Revit {
                 // The default server uses the store's default token file. Any other base URL gets
                 // its own file named from a hash of that URL, so a token saved for one server is
                 // not read for another.
-                Core.TokenStore store = new Core.TokenStore(DataFolder, baseUrl.Value == "https://arch.melrolio.ai" ? null : "token-" + PanelRules.Hash(baseUrl.Value, 12) + ".dpapi");
-                string userAgent = "melrolio-arch-revit/2.1.0 (contract=" + 2 + "; revit=" + loaded + "; os=win)";
+                Core.TokenStore store = new Core.TokenStore(DataFolder, baseUrl.Value == Core.BaseUrl.Default ? null : "token-" + PanelRules.Hash(baseUrl.Value, 12) + ".dpapi");
+                string userAgent = "melrolio-arch-revit/" + ArchVersion.Version + " (contract=" + ArchVersion.Contract + "; revit=" + loaded + "; os=win)";
                 Core.ArchApi api = new Core.ArchApi(store, baseUrl, userAgent, language, Log, null);
                 host = new RevitHost(queue, loaded, language, WorkFolder, text, Log);
                 bridge = new Core.Bridge(api, store, host, DataFolder, WorkFolder, MediaFolder, Log);
@@ -218,7 +218,7 @@ namespace Arch.Revit {
                 // top. For example, with a work area of Right 1920 and width 380, right is 1520.
                 int right = (int)work.Right - width - 20, top = (int)work.Top + 40;
                 data.InitialState = new DockablePaneState {
-                    DockPosition = DockPosition.Left, MinimumWidth = 320, MinimumHeight = 420
+                    DockPosition = DockPosition.Left, MinimumWidth = ArchPanelView.MinimumWidth, MinimumHeight = 420
                 };
                 // The rectangle applies only when the pane floats. When docked, it sits on the
                 // left.
