@@ -438,8 +438,8 @@ public sealed class Bridge
 
     private async Task<object?> ListViews()
     {
-        object? view = await host.ListViews().ConfigureAwait(true);
-        return view ?? new Dictionary<string, object?> { ["projectName"] = "", ["views"] = new List<object?>() };
+        object? listing = await host.ListViews().ConfigureAwait(true);
+        return listing ?? new Dictionary<string, object?> { ["projectName"] = "", ["views"] = new List<object?>() };
     }
 
     private async Task<object?> Capture(Dictionary<string, object?> p)
@@ -492,15 +492,15 @@ public sealed class Bridge
 
     private async Task<object?> Place(Dictionary<string, object?> p)
     {
-        string? api = J.Str(p, "path");
+        string? path = J.Str(p, "path");
         // Only /files/ routes that the GET rules allow can be placed.
-        if (api == null || !api.StartsWith("/files/", StringComparison.Ordinal)
-                        || !PanelRules.Allowed("GET", api))
+        if (path == null || !path.StartsWith("/files/", StringComparison.Ordinal)
+                        || !PanelRules.Allowed("GET", path))
             throw new ApiError("invalid_request");
 
         string name = (J.Str(p, "name") ?? "").Trim();
         string label = J.Str(p, "label") ?? "Arch · " + name;
-        string local = await Download(api).ConfigureAwait(true);
+        string local = await Download(path).ConfigureAwait(true);
 
         string finalLabel;
         try { finalLabel = await host.Place(local, name, PanelRules.ViewName(label)).ConfigureAwait(true); }
@@ -545,8 +545,8 @@ public sealed class Bridge
         // failed below.
         foreach (Dictionary<string, object?> f in files)
         {
-            string? api = J.Str(f, "path");
-            if (!string.IsNullOrEmpty(api) && (!api.StartsWith("/files/", StringComparison.Ordinal) || !PanelRules.Allowed("GET", api)))
+            string? path = J.Str(f, "path");
+            if (!string.IsNullOrEmpty(path) && (!path.StartsWith("/files/", StringComparison.Ordinal) || !PanelRules.Allowed("GET", path)))
                 throw new ApiError("invalid_request");
         }
 
@@ -566,8 +566,8 @@ public sealed class Bridge
         string? missing = null;
         foreach (Dictionary<string, object?> f in files)
         {
-            string? api = J.Str(f, "path");
-            if (string.IsNullOrEmpty(api))
+            string? path = J.Str(f, "path");
+            if (string.IsNullOrEmpty(path))
             {
                 failed++; // nothing server-side to copy (never produced)
                 missing ??= "not_found";
@@ -575,7 +575,7 @@ public sealed class Bridge
             }
             try
             {
-                string local = await Download(api).ConfigureAwait(true);
+                string local = await Download(path).ConfigureAwait(true);
                 string name = PanelRules.SaveName(J.Str(f, "name"), Path.GetExtension(local));
                 await Task.Run(() =>
                 {
@@ -690,7 +690,7 @@ public sealed class Bridge
             return await Upload(path!, body, options, headers).ConfigureAwait(true);
 
         // File URL: download (authenticated) and name the local file for the page.
-        if (method == "GET" && bare!.StartsWith("/files/", StringComparison.Ordinal))
+        if (method == "GET" && bare.StartsWith("/files/", StringComparison.Ordinal))
         {
             string local = await Download(path!).ConfigureAwait(true);
             return new Dictionary<string, object?>

@@ -51,7 +51,7 @@ namespace Arch.Revit {
                 logPath = Path.Combine(Local, "arch.log");
                 string language = RevitRules.LanguageOf(application.ControlledApplication.Language.ToString());
                 Strings text = new Strings(language);
-                string loaded = application.ControlledApplication.VersionNumber;
+                string revitVersion = application.ControlledApplication.VersionNumber;
                 queue = new RevitQueue(Log);
                 // A failed Attach does not stop startup. ShowPanelCommand attaches the queue again
                 // when it is not attached.
@@ -61,9 +61,9 @@ namespace Arch.Revit {
                 // its own file named from a hash of that URL, so a token saved for one server is
                 // not read for another.
                 Core.TokenStore store = new Core.TokenStore(DataFolder, baseUrl.Value == Core.BaseUrl.Default ? null : "token-" + PanelRules.Hash(baseUrl.Value, 12) + ".dpapi");
-                string userAgent = "melrolio-arch-revit/" + ArchVersion.Version + " (contract=" + ArchVersion.Contract + "; revit=" + loaded + "; os=win)";
+                string userAgent = "melrolio-arch-revit/" + ArchVersion.Version + " (contract=" + ArchVersion.Contract + "; revit=" + revitVersion + "; os=win)";
                 Core.ArchApi api = new Core.ArchApi(store, baseUrl, userAgent, language, Log, null);
-                host = new RevitHost(queue, loaded, language, WorkFolder, text, Log);
+                host = new RevitHost(queue, revitVersion, language, WorkFolder, text, Log);
                 bridge = new Core.Bridge(api, store, host, DataFolder, WorkFolder, MediaFolder, Log);
                 // A failed sweep is only logged, and startup continues.
                 try { bridge.Sweep(DateTime.UtcNow); } catch (Exception caught) { Log("Arch: sweep failed (" + caught.GetType().Name + ")"); }
