@@ -15,16 +15,16 @@ namespace Arch.Revit;
 /// </summary>
 public sealed partial class RevitHost : IBridgeHost
 {
-    /// <summary>
-    /// Counts document changes to the panel's model. A thumbnail stores the count from when its
-    /// render began, so a lower count means the model changed after that render.
-    /// </summary>
     readonly RevitQueue queue;
     readonly string revitVersion;
     readonly string language;
     readonly string workFolder;
     readonly Strings text;
     readonly Action<string> log;
+    /// <summary>
+    /// Counts document changes to the panel's model. A thumbnail stores the count from when its
+    /// render began, so a lower count means the model changed after that render.
+    /// </summary>
     long docStamp;
     bool passRunning;
     /// <summary>
@@ -643,7 +643,7 @@ public sealed partial class RevitHost : IBridgeHost
             if (size > 268_435_456)
             {
                 System.Windows.MessageBox.Show(
-                    text.Get("tooBigLead", ("size", (object)(size / 1_048_576).ToString(CultureInfo.InvariantCulture))),
+                    text.Get("tooBigLead", ("size", (size / 1_048_576).ToString(CultureInfo.InvariantCulture))),
                     text["tooBigTitle"], System.Windows.MessageBoxButton.OK, System.Windows.MessageBoxImage.Information);
                 return null;
             }
@@ -652,7 +652,7 @@ public sealed partial class RevitHost : IBridgeHost
                 Path = path,
                 Name = Path.GetFileName(path),
                 ContentType = contentType,
-                Size = new FileInfo(path).Length,
+                Size = size,
                 DurationMs = PanelRules.VideoDurationMs(path),
                 Poster = Images.VideoPoster(path),
             };
@@ -665,7 +665,7 @@ public sealed partial class RevitHost : IBridgeHost
         {
             using var dialog = new System.Windows.Forms.FolderBrowserDialog
             {
-                Description = text.Get("folderTitle", ("name", (object)folderName)),
+                Description = text.Get("folderTitle", ("name", folderName)),
                 ShowNewFolderButton = true,
             };
             dialog.UseDescriptionForTitle = true;
