@@ -76,12 +76,12 @@ namespace Arch.UI
       }
       int dominant = 0, best = -1;
       foreach (var pair in counts) if (pair.Value > best) { best = pair.Value; dominant = pair.Key; }
-      // Rebuilds each channel's lower bucket value in the same order as the buffer bytes.
-      int r0 = (dominant & 31) << 3, g0 = ((dominant >> 5) & 31) << 3, b0 = ((dominant >> 10) & 31) << 3;
+      // Rebuilds each channel's lower bucket value; Bgra32 holds blue, green, red in that order.
+      int b0 = (dominant & 31) << 3, g0 = ((dominant >> 5) & 31) << 3, r0 = ((dominant >> 10) & 31) << 3;
       int different = 0;
       for (int i = 0; i < buffer.Length; i += 4)
       {
-        int delta = Math.Abs(buffer[i] - r0) + Math.Abs(buffer[i + 1] - g0) + Math.Abs(buffer[i + 2] - b0);
+        int delta = Math.Abs(buffer[i] - b0) + Math.Abs(buffer[i + 1] - g0) + Math.Abs(buffer[i + 2] - r0);
         // 48 is the summed absolute difference over the three channels.
         if (delta > 48) different++;
       }
