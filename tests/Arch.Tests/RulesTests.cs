@@ -177,7 +177,7 @@ public class RulesTests
         Assert.Equal("Arquivo muito grande", new Strings("pt")["tooBigTitle"]);
         Assert.Equal(new Strings("en")["pickTitle"], new Strings("de")["pickTitle"]);
         Assert.Equal("missingKey", new Strings("es")["missingKey"]);
-        Assert.Equal("Este video tiene 300 MiB. El límite es 256 MiB.", new Strings("es").Get("tooBigLead", ("size", (object)300)));
+        Assert.Equal("Este video tiene 300 MiB. El límite es 256 MiB.", new Strings("es").Get("tooBigLead", ("size", 300)));
     }
 
     [Fact]
